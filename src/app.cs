@@ -197,7 +197,7 @@ public partial class App : Application
     {
         switch (Settings.Action)
         {
-            case CaptureAction.Toast:
+            case CaptureAction.Notify:
                 // With the toast action the editor opens only if the toast is clicked.
                 SnipToast.ShowFor(image, () => OpenEditor(image));
                 break;

@@ -82,7 +82,7 @@ public sealed class AnnotationSurface : FrameworkElement
             dc.DrawRectangle(CreateChecker(), null, new Rect(0, 0, document.Width, document.Height));
         }
 
-        DocumentRenderer.Render(dc, document, includeBlur: true);
+        DocumentRenderer.Render(dc, document, includeBackground: true);
 
         // The selection is drawn only while it is still in the document, so a removed item leaves
         // no stale handles.

@@ -28,7 +28,7 @@ public sealed class CursorIconConverter : IValueConverter
     /// Any value that is not a CursorKind falls back to the Pointer geometry.
     /// </summary>
     public object Convert(object value, Type targetType, object parameter, CultureInfo culture)
-        => CursorGeometries.For(value is CursorKind k ? k : CursorKind.Pointer);
+        => CursorGeometries.For(value is CursorKind k ? k : CursorKind.Arrow);
 
     public object ConvertBack(object value, Type targetType, object parameter, CultureInfo culture)
         => throw new NotSupportedException();

@@ -78,7 +78,7 @@ public partial class EditorView
             // shape of that kind drawn starts with the same look.
             apply(_selected.Style);
             apply(StyleFor(_selected.Kind));
-            SetDirty();
+            SetDirty(true);
             if (_textEditor is not null && _editingText is not null) ApplyTextEditorStyle(_textEditor, _editingText);
         }
         else
@@ -353,7 +353,7 @@ public partial class EditorView
         {
             using var png = ImageExporter.EncodePng(image);
             string url = await ZiplineUploader.UploadAsync(config, png, DefaultName + ".png", "image/png");
-            HistoryStore.Add(HistoryKind.Snip, path: null, url, image);
+            HistoryStore.Add(HistoryKind.Snip, filePath: null, url, image);
             // The image is now on the server, so closing needn't ask about it.
             SetDirty(false);
             _exported = true;
@@ -391,7 +391,6 @@ public partial class EditorView
         }
     }
 
-    private bool _recognizing;
 
     /// <summary>
     /// Reads the text out of the annotated image and shows it in a separate window.

@@ -443,17 +443,17 @@ public partial class EditorView
         SetVisible(StraightGroup, props.HasFlag(StyleProps.Straight));
         SetVisible(ShadowGroup, props.HasFlag(StyleProps.Shadow));
 
-        bool selecting = kind == ToolKind.None;
+        bool selecting = kind == ToolKind.Select;
         NoPropsText.Text = kind switch
         {
-            ToolKind.None => Caldevel.Resources.Strings.Editor_SelectProps,
+            ToolKind.Select => Caldevel.Resources.Strings.Editor_SelectProps,
             ToolKind.Crop => Caldevel.Resources.Strings.Editor_CropProps,
             _ => string.Empty
         };
         SetVisible(NoPropsText, props == StyleProps.None);
         UpdateBackgroundGroup(selecting && _selected == null);
 
-        bool penLike = kind is ToolKind.Pen or ToolKind.Marker or ToolKind.Highlight;
+        bool penLike = kind is ToolKind.Highlight;
         StrokePicker.ShowAsOutline = !penLike;
         StrokePicker.ToolTip = penLike ? Caldevel.Resources.Strings.Common_Color : Caldevel.Resources.Strings.Prop_StrokeColor;
         FillPicker.ToolTip = kind switch
@@ -523,7 +523,7 @@ public partial class EditorView
 
         var background = _doc.Background;
         var kind = background.Kind;
-        SetVisible(BackgroundColorPicker, kind is BackgroundKind.Solid or BackgroundKind.Gradient);
+        SetVisible(BackgroundColorPicker, kind is BackgroundKind.Color or BackgroundKind.Gradient);
         SetVisible(BackgroundColor2Picker, kind == BackgroundKind.Gradient);
         SetVisible(GradientDial, kind == BackgroundKind.Gradient);
         SetVisible(BackgroundImageButton, kind == BackgroundKind.Image);

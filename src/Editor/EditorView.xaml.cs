@@ -496,9 +496,9 @@ public partial class EditorView : UserControl
                     // its tail placed before any editing.
                     t.TailTip = t.DefaultTailTip(t.Box);
                     _doc.Items.Add(t);
-                    // The new box is already in the list when editing begins. The fresh flag lets
+                    // The new box is already in the list when editing begins. The isNew flag lets
                     // the editor tell it apart from an existing box.
-                    BeginTextEdit(t, fresh: true, _pending);
+                    BeginTextEdit(t, isNew: true, _pending);
                 }
                 return;
             case ToolKind.Step or ToolKind.Cursor or ToolKind.Emoji:

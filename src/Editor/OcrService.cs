@@ -162,7 +162,7 @@ static class OcrService
         // Round-trip through PNG rather than hand-copying pixels.
         using var stream = new MemoryStream();
         var encoder = new PngBitmapEncoder();
-        encoder.Frames.Add(BitmapFrame.Create(image));
+        encoder.Frames.Add(System.Windows.Media.Imaging.BitmapFrame.Create(image));
         encoder.Save(stream);
         // The encoder leaves the stream at its end; the decoder must read it from the start.
         stream.Position = 0;

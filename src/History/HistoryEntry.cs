@@ -5,6 +5,8 @@ using Caldevel.Resources;
 
 namespace Caldevel.History;
 
+public enum HistoryKind { Snip, Mp4, Gif }
+
 public sealed class HistoryEntry {
     public HistoryKind Kind      { get; set; }
     public string      FilePath  { get; set; }

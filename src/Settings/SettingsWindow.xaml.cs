@@ -162,7 +162,7 @@ public partial class SettingsWindow : Window
         FillChoices(GifFpsCombo, [5, 10, 15, 20, 25], settings.GifFps, fps => string.Format(Strings.Settings_Fps, fps));
         FillChoices(GifWidthCombo, [0, 1920, 1280, 960, 800, 640, 480], settings.GifMaxWidth,
             width => width == 0 ? Strings.Settings_OriginalWidth : string.Format(Strings.Settings_MaxWidth, width));
-        FillChoices(LanguageCombo, [(int)AppLanguage.Auto, (int)AppLanguage.Dutch, (int)AppLanguage.English], (int)settings.Language,
+        FillChoices(LanguageCombo, [(int)AppLanguage.System, (int)AppLanguage.Dutch, (int)AppLanguage.English], (int)settings.Language,
             value => (AppLanguage)value switch
             {
                 AppLanguage.Dutch => "Nederlands",

@@ -30,7 +30,7 @@ public sealed class TextAnnotation : Annotation
 
     /// <summary>Whether this shape grows a tail. The plain shapes have none, so their tail handle is
     /// hidden.</summary>
-    public bool HasTail => Style.TextShape is not (TextShape.None or TextShape.Callout);
+    public bool HasTail => Style.TextShape is not (TextShape.None or TextShape.Frame);
 
     private double BumpRadius => Math.Max(6, Style.FontSize * 0.7);
 
