@@ -28,7 +28,7 @@ public partial class SettingsWindow : Window
         ["Record"] = Strings.Settings_HotkeyNameRecord,
         ["Gif"] = Strings.Settings_HotkeyNameGif,
         ["Clipboard"] = Strings.Settings_HotkeyNameClipboard,
-        ["Ocr"] = "OCR",
+        ["Ocr"] = Strings.Settings_OcrHotkey,
     };
 
     private readonly AppSettings _settings;
