@@ -44,8 +44,9 @@ public partial class RecordingBarWindow : Window
     public event Action? StopRequested;
     public event Action? CancelRequested;
 
-    public bool SystemAudio => SystemAudioToggle.IsVisible && SystemAudioToggle.IsChecked == true;
-    public bool Microphone => MicrophoneToggle.IsVisible && MicrophoneToggle.IsChecked == true;
+    // The toggles' own Visibility, not IsVisible: their panel is hidden once the countdown runs.
+    public bool SystemAudio => SystemAudioToggle.Visibility == Visibility.Visible && SystemAudioToggle.IsChecked == true;
+    public bool Microphone => MicrophoneToggle.Visibility == Visibility.Visible && MicrophoneToggle.IsChecked == true;
 
     public void ShowCountdown(int seconds)
     {

@@ -52,7 +52,17 @@ public sealed class RecordingController
     public void Toggle(ScreencastFormat? format = null)
     {
         if (Stage == RecordingStage.Idle)
-            BeginSelecting(format);
+        {
+            try
+            {
+                BeginSelecting(format);
+            }
+            catch (Exception ex)
+            {
+                CloseSelection();
+                Fail(ex);
+            }
+        }
         else if (Stage is RecordingStage.Recording or RecordingStage.Paused)
             Stop();
     }
@@ -114,15 +124,22 @@ public sealed class RecordingController
         }
         _windowName = PhysicalWindow.ProgramNameAt(snapshot, area) ?? string.Empty;
 
-        _frame = new RecordingFrameWindow(_area);
-        _bar = new RecordingBarWindow(_area, _format != ScreencastFormat.Gif, _settings.RecordSystemAudio, _settings.RecordMicrophone);
-        _bar.RecordRequested += BeginCountdown;
-        _bar.StartNowRequested += StartRecording;
-        _bar.PauseRequested += TogglePause;
-        _bar.StopRequested += Stop;
-        _bar.CancelRequested += Cancel;
-        _frame.Show();
-        _bar.Show();
+        try
+        {
+            _frame = new RecordingFrameWindow(_area);
+            _bar = new RecordingBarWindow(_area, _format != ScreencastFormat.Gif, _settings.RecordSystemAudio, _settings.RecordMicrophone);
+            _bar.RecordRequested += BeginCountdown;
+            _bar.StartNowRequested += StartRecording;
+            _bar.PauseRequested += TogglePause;
+            _bar.StopRequested += Stop;
+            _bar.CancelRequested += Cancel;
+            _frame.Show();
+            _bar.Show();
+        }
+        catch (Exception ex)
+        {
+            Fail(ex);
+        }
     }
 
     private void BeginCountdown()
