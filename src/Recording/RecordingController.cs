@@ -93,6 +93,8 @@ public sealed class RecordingController
             {
                 Title = Strings.Region_Title
             };
+            window.HintText.Text = Strings.Region_Hint;
+            window.KeysText.Text = Strings.Region_Keys;
             window.Finished += OnAreaSelected;
             _selectionWindows.Add(window);
             window.Show();
