@@ -1,5 +1,4 @@
 using System.Net;
-using System.Net.Sockets;
 using Caldevel.Resources;
 using Caldevel.Update;
 
@@ -7,24 +6,9 @@ namespace Caldevel.Tests;
 
 public class UpdateTests
 {
-    /// <summary>A one-request server on loopback; <paramref name="answer"/> writes the response.</summary>
-    private static string Serve(Action<HttpListenerResponse> answer)
-    {
-        var probe = new TcpListener(IPAddress.Loopback, 0);
-        probe.Start();
-        int port = ((IPEndPoint)probe.LocalEndpoint).Port;
-        probe.Stop();
-        var listener = new HttpListener();
-        listener.Prefixes.Add($"http://127.0.0.1:{port}/");
-        listener.Start();
-        _ = Task.Run(async () =>
-        {
-            var context = await listener.GetContextAsync();
-            answer(context.Response);
-            listener.Stop();
-        });
-        return $"http://127.0.0.1:{port}/";
-    }
+    /// <summary>A one-request server; <paramref name="answer"/> writes the response.</summary>
+    private static string Serve(Action<HttpListenerResponse> answer) =>
+        LoopbackServer.ServeOnce(context => { answer(context.Response); return Task.FromResult(true); }).Url;
 
     private static void Write(HttpListenerResponse response, int status, string body)
     {

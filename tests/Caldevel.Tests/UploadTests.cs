@@ -1,5 +1,3 @@
-using System.Net;
-using System.Net.Sockets;
 using System.Text;
 using Caldevel.Resources;
 using Caldevel.Upload;
@@ -69,30 +67,20 @@ public class UploadTests : IDisposable
         Assert.False(string.IsNullOrEmpty(error.Message));
     }
 
-    /// <summary>A one-request server on loopback that answers with the given status and body.</summary>
+    /// <summary>A one-request server that answers with the given status and body.</summary>
     private static (string Url, Task<(string Authorization, string Body)> Request) Serve(int status, string answer)
     {
-        var probe = new TcpListener(IPAddress.Loopback, 0);
-        probe.Start();
-        int port = ((IPEndPoint)probe.LocalEndpoint).Port;
-        probe.Stop();
-        var listener = new HttpListener();
-        listener.Prefixes.Add($"http://127.0.0.1:{port}/");
-        listener.Start();
-        var request = Task.Run(async () =>
+        var (url, request) = LoopbackServer.ServeOnce(async context =>
         {
-            var context = await listener.GetContextAsync();
             using var reader = new StreamReader(context.Request.InputStream, Encoding.Latin1);
             var received = (context.Request.Headers["Authorization"] ?? string.Empty, await reader.ReadToEndAsync());
             context.Response.StatusCode = status;
             context.Response.ContentType = "application/json";
-            var bytes = Encoding.UTF8.GetBytes(answer);
-            await context.Response.OutputStream.WriteAsync(bytes);
+            await context.Response.OutputStream.WriteAsync(Encoding.UTF8.GetBytes(answer));
             context.Response.Close();
-            listener.Stop();
             return received;
         });
-        return ($"http://127.0.0.1:{port}/api/upload", request);
+        return (url + "api/upload", request);
     }
 
     private static UploaderConfig ConfigFor(string url) => new()
