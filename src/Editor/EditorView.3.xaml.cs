@@ -65,9 +65,10 @@ namespace Caldevel.Editor
 
         private void OnPreviewKeyDown(object sender, KeyEventArgs e)
         {
-            // While typing inside a text box, all keys go into the text itself;
-            // while the emoji picker is open, the editor shortcuts are off
-            if (_textEditor is not null && _textEditor.IsKeyboardFocusWithin) return;
+            // While typing inside a text box (the inline editor or the gradient dial's angle box),
+            // all keys go into the text itself; while the emoji picker is open, the editor
+            // shortcuts are off
+            if (Keyboard.FocusedElement is TextBox) return;
             if (EmojiPicker.IsOpen) return;
 
             var modifiers = Keyboard.Modifiers;
