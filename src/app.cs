@@ -652,9 +652,10 @@ public partial class App : Application
         // the loop.
         foreach (var window in Application.Current.Windows.Cast<Window>().ToList())
             window.Close();
-        // This is true only when the shell's Closed handler has set _editorShell to null. If the
-        // editor is still open, the exit or restart is abandoned.
-        return _editorShell is null;
+        // This is true only when the shell's Closed handler has set _editorShell to null and no
+        // other window (an unsaved screencast) refused to close. Otherwise the exit or restart is
+        // abandoned, since Shutdown would close that window regardless of its answer.
+        return _editorShell is null && Windows.Count == 0;
     }
 
     public void Restart()
