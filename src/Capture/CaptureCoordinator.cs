@@ -102,11 +102,21 @@ public sealed class CaptureCoordinator : IDisposable
     void ReadClipboard()
     {
         _clipboardDelay.Stop();
-        if (_paused || !_watchingClipboard || (_onlyFromSnippingTool && !IsFromSnippingTool()))
+        if (_paused || !_watchingClipboard || IsOwnClipboard() || (_onlyFromSnippingTool && !IsFromSnippingTool()))
             return;
         // Without force the reader skips what the program exported itself.
         if (ClipboardImageReader.TryRead(false) is { } image)
             CaptureReceived?.Invoke(image);
+    }
+
+    /// <summary>
+    /// The program's own clipboard writes are no captures, also those without the export marker,
+    /// such as a saved GIF screencast copied as a file.
+    /// </summary>
+    static bool IsOwnClipboard()
+    {
+        NativeMethods.GetWindowThreadProcessId(NativeMethods.GetClipboardOwner(), out var processId);
+        return processId == Environment.ProcessId;
     }
 
     static bool IsFromSnippingTool()
