@@ -102,6 +102,8 @@ internal static partial class NativeMethods
     // --- window frame ---
 
     public const int DWMWA_USE_IMMERSIVE_DARK_MODE = 20;
+    /// <summary>The same attribute on Windows 10 before version 2004 (20H1).</summary>
+    public const int DWMWA_USE_IMMERSIVE_DARK_MODE_BEFORE_20H1 = 19;
 
     [LibraryImport("dwmapi.dll")]
     public static partial int DwmSetWindowAttribute(nint hwnd, int attribute, ref int value, int size);
