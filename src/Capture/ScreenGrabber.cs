@@ -14,7 +14,8 @@ public static class ScreenGrabber
     {
         using var bitmap = new Bitmap(bounds.Width, bounds.Height, PixelFormat.Format32bppRgb);
         using (var graphics = Graphics.FromImage(bitmap))
-            graphics.CopyFromScreen(bounds.Location, Point.Empty, bounds.Size);
+            // CaptureBlt takes layered windows too, such as menus and tooltips.
+            graphics.CopyFromScreen(bounds.X, bounds.Y, 0, 0, bounds.Size, CopyPixelOperation.SourceCopy | CopyPixelOperation.CaptureBlt);
 
         // Reading the RGB bitmap as ARGB makes every pixel opaque; 32-bit rows need no padding.
         var data = bitmap.LockBits(new Rectangle(Point.Empty, bounds.Size), ImageLockMode.ReadOnly, PixelFormat.Format32bppArgb);
