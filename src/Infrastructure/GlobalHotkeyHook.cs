@@ -15,6 +15,8 @@ internal sealed class GlobalHotkeyHook : IDisposable
     // Held in a field so the collector never frees the callback Windows calls.
     private readonly NativeMethods.LowLevelKeyboardProc _callback;
     private nint _hook;
+    // The key of the last hotkey run, until it is released: a held key repeats its key-down.
+    private uint _heldKey;
 
     public GlobalHotkeyHook(Dispatcher dispatcher)
     {
@@ -49,13 +51,20 @@ internal sealed class GlobalHotkeyHook : IDisposable
                     : Bindings.TryGetValue(gesture, out var bound) ? bound : null;
                 if (action is not null)
                 {
+                    if (info.vkCode == _heldKey) return 1;
+                    _heldKey = info.vkCode;
                     _dispatcher.BeginInvoke(action);
                     if ((modifiers & (ModifierKeys.Alt | ModifierKeys.Windows)) != 0)
                         MaskModifierRelease();
                     return 1;
                 }
+                // Another key in between also ends the hold, should its release have been missed.
+                _heldKey = 0;
             }
         }
+        else if (code >= 0 && (wParam == NativeMethods.WM_KEYUP || wParam == NativeMethods.WM_SYSKEYUP)
+                 && Marshal.PtrToStructure<NativeMethods.KBDLLHOOKSTRUCT>(lParam).vkCode == _heldKey)
+            _heldKey = 0;
         return NativeMethods.CallNextHookEx(_hook, code, wParam, lParam);
     }
 

@@ -63,6 +63,8 @@ internal static partial class NativeMethods
     public const int WH_KEYBOARD_LL = 13;
     public const int WM_KEYDOWN = 0x0100;
     public const int WM_SYSKEYDOWN = 0x0104;
+    public const int WM_KEYUP = 0x0101;
+    public const int WM_SYSKEYUP = 0x0105;
     public const uint KEYEVENTF_KEYUP = 0x0002;
     public const int VK_SHIFT = 0x10, VK_CONTROL = 0x11, VK_MENU = 0x12, VK_LWIN = 0x5B, VK_RWIN = 0x5C;
     /// <summary>A virtual key no keyboard sends; pressing it keeps a lone Alt or Win release inert.</summary>
