@@ -3,6 +3,7 @@ using System.Drawing.Imaging;
 using System.Runtime.InteropServices;
 using System.Windows.Media.Imaging;
 using Caldevel.Infrastructure;
+using Caldevel.Interop;
 
 namespace Caldevel.Capture;
 
@@ -14,8 +15,15 @@ public static class ScreenGrabber
     {
         using var bitmap = new Bitmap(bounds.Width, bounds.Height, PixelFormat.Format32bppRgb);
         using (var graphics = Graphics.FromImage(bitmap))
-            // CaptureBlt takes layered windows too, such as menus and tooltips.
-            graphics.CopyFromScreen(bounds.X, bounds.Y, 0, 0, bounds.Size, CopyPixelOperation.SourceCopy | CopyPixelOperation.CaptureBlt);
+        {
+            // CAPTUREBLT takes layered windows too, such as menus and tooltips; CopyFromScreen refuses it.
+            var target = graphics.GetHdc();
+            var screen = NativeMethods.GetDC(0);
+            NativeMethods.BitBlt(target, 0, 0, bounds.Width, bounds.Height, screen, bounds.X, bounds.Y,
+                NativeMethods.SRCCOPY | NativeMethods.CAPTUREBLT);
+            NativeMethods.ReleaseDC(0, screen);
+            graphics.ReleaseHdc(target);
+        }
 
         // Reading the RGB bitmap as ARGB makes every pixel opaque; 32-bit rows need no padding.
         var data = bitmap.LockBits(new Rectangle(Point.Empty, bounds.Size), ImageLockMode.ReadOnly, PixelFormat.Format32bppArgb);

@@ -7,6 +7,7 @@ namespace Caldevel.Interop;
 internal static partial class NativeMethods
 {
     public const uint SRCCOPY = 0x00CC0020;
+    public const uint CAPTUREBLT = 0x40000000;
     public const uint DIB_RGB_COLORS = 0;
     public const int CURSOR_SHOWING = 0x00000001;
     public const uint DI_NORMAL = 0x0003;
