@@ -55,9 +55,12 @@ public static class HistoryActions {
     }
 
     public static void OpenFolder(string folder) {
-        // Creates the folder first so opening it works even before anything was ever saved there.
-        Directory.CreateDirectory(folder);
-        Launch(folder);
+        // Creates the folder first so opening it works even before anything was ever saved there;
+        // a folder that cannot be made is reported like a failed launch.
+        Run(() => {
+            Directory.CreateDirectory(folder);
+            Launch(folder);
+        });
     }
 
     /// <summary>
