@@ -291,7 +291,7 @@ public sealed class AnnotationSurface : FrameworkElement
         // 1 this is 4.5 + 2 = 6.5 units.
         double tolerance = HandleSize / 2 + 2 / ViewScale;
         // Iterate back-to-front so handles later in the list win.
-        // Ghost handles are remembered and only win when nothing firm was hit.
+        // The frontmost ghost handle is remembered and only wins when nothing firm was hit.
         int hit = -1;
         for (int i = handles.Count - 1; i >= 0; i--)
         {
@@ -302,7 +302,7 @@ public sealed class AnnotationSurface : FrameworkElement
                     return i;
                 }
 
-                hit = i;
+                if (hit < 0) hit = i;
             }
         }
 
