@@ -171,8 +171,7 @@ public static class EmojiCatalog
         if (e.ShortName.StartsWith(word, StringComparison.OrdinalIgnoreCase)
             || e.Name.StartsWith(word, StringComparison.OrdinalIgnoreCase))
             return 0;
-        // Needs a closing '|' after the word to count as a whole keyword, so the final keyword of
-        // an entry never reaches rank 1 unless the data ends with a bar.
+        // Needs a closing '|' after the word to count as a whole keyword; the keywords end with one.
         return e.Keywords.Contains("|" + word + "|", StringComparison.Ordinal) ? 1 : 2;
     }
 
@@ -226,8 +225,8 @@ public static class EmojiCatalog
                 Name = UiLanguage.IsDutch || !e.TryGetProperty("e", out var officialName)
                     ? e.GetProperty("n").GetString()! : officialName.GetString()!,
                 ShortName = e.GetProperty("s").GetString()!,
-                // Prefixed so "|word" matches at the start of a keyword.
-                Keywords = "|" + e.GetProperty("k").GetString()!,
+                // Bars on both ends so "|word" starts a keyword and "|word|" is a whole one.
+                Keywords = "|" + e.GetProperty("k").GetString()! + "|",
                 Skins = skins,
             };
             all.Add(info);

@@ -17,7 +17,7 @@ public sealed class EmojiInfo
     public required string ShortName { get; init; }
     /// <summary>The group, which names the picker category.</summary>
     public required string Category { get; init; }
-    /// <summary>The keywords, '|'-prefixed, for search.</summary>
+    /// <summary>The keywords, '|'-separated with a bar at each end, for search.</summary>
     public required string Keywords { get; init; }
 
     /// <summary>Sheet cell column.</summary>
