@@ -22,7 +22,7 @@ public sealed class HistoryEntry {
     [JsonIgnore]
     public string Name =>
         !string.IsNullOrEmpty(FilePath) ? Path.GetFileName(FilePath)
-        : !string.IsNullOrEmpty(Url)    ? Url.Substring(Url.TrimEnd('/').LastIndexOf('/') + 1)
+        : !string.IsNullOrEmpty(Url)    ? Url.TrimEnd('/').Split('/')[^1]
         : "";
 
     [JsonIgnore]
