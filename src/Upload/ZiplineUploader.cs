@@ -155,8 +155,9 @@ public static class ZiplineUploader
         protected override async Task SerializeToStreamAsync(Stream stream, System.Net.TransportContext? context, CancellationToken cancellationToken)
         {
             var buffer = new byte[81920];
-            // Progress is reported only for seekable streams, whose length gives the total.
-            var total = _source.CanSeek ? _source.Length : -1L;
+            // Progress is reported only for seekable streams, whose length from the current
+            // position gives the total.
+            var total = _source.CanSeek ? _source.Length - _source.Position : -1L;
             long sent = 0;
             int read;
 
