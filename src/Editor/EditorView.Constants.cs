@@ -1,30 +1,5 @@
 using System.Collections.Generic;
-using System.IO;
-using System.Net.Http;
-using System.Runtime.CompilerServices;
-using System.Text.Json;
-using System.Windows;
 using System.Windows.Controls;
-using System.Windows.Controls.Primitives;
-using System.Windows.Input;
-using System.Windows.Media;
-using System.Windows.Shapes;
-using System.Windows.Threading;
-using Shapes = System.Windows.Shapes;
-using Color = System.Windows.Media.Color;
-using Point = System.Windows.Point;
-using Brushes = System.Windows.Media.Brushes;
-using ColorConverter = System.Windows.Media.ColorConverter;
-using IOPath = System.IO.Path;
-using Application = System.Windows.Application;
-using Button = System.Windows.Controls.Button;
-using ComboBox = System.Windows.Controls.ComboBox;
-using Cursors = System.Windows.Input.Cursors;
-using KeyEventArgs = System.Windows.Input.KeyEventArgs;
-using MessageBox = System.Windows.MessageBox;
-using TextBox = System.Windows.Controls.TextBox;
-using ToggleButton = System.Windows.Controls.Primitives.ToggleButton;
-using WinForms = System.Windows.Forms;
 
 namespace Caldevel.Editor
 {
