@@ -43,7 +43,7 @@ public partial class EditorView
         double limit = vertical ? _doc.Width : _doc.Height;
         // The threshold is 6 screen pixels converted to image units; at 2x zoom that is 3 image
         // pixels.
-        double threshold = 6 / Surface.ViewScale;
+        double threshold = SnapDistance / Surface.ViewScale;
         double? best = null;
         line = 0;
         // Candidates are the guides on this axis plus the two edges and the centre of the image.
