@@ -420,14 +420,14 @@ public partial class EditorView
         SetVisible(CloudBubblesCombo, style.TextShape == TextShape.Cloud);
         // Plain text with no shape has no outline, so its stroke, thickness, dash, corner and fill
         // settings are hidden.
-        bool idle = kind == ToolKind.Text && style.TextShape == TextShape.None;
-        SetVisible(StrokeGroup, props.HasFlag(StyleProps.Stroke) && !idle);
-        bool filled = !idle && !(kind == ToolKind.Shape && ShapeGeometries.IsOpen(style.ShapeKind));
+        bool plainText = kind == ToolKind.Text && style.TextShape == TextShape.None;
+        SetVisible(StrokeGroup, props.HasFlag(StyleProps.Stroke) && !plainText);
+        bool filled = !plainText && !(kind == ToolKind.Shape && ShapeGeometries.IsOpen(style.ShapeKind));
         SetVisible(FillGroup, props.HasFlag(StyleProps.Fill) && filled);
         SetVisible(ForegroundGroup, props.HasFlag(StyleProps.Foreground));
-        SetVisible(ThicknessGroup, props.HasFlag(StyleProps.Thickness) && !idle);
-        SetVisible(DashGroup, props.HasFlag(StyleProps.Dash) && !idle);
-        SetVisible(CornerGroup, props.HasFlag(StyleProps.Corner) && !idle);
+        SetVisible(ThicknessGroup, props.HasFlag(StyleProps.Thickness) && !plainText);
+        SetVisible(DashGroup, props.HasFlag(StyleProps.Dash) && !plainText);
+        SetVisible(CornerGroup, props.HasFlag(StyleProps.Corner) && !plainText);
         SetVisible(FontGroup, props.HasFlag(StyleProps.Font));
         SetVisible(NumberingGroup, props.HasFlag(StyleProps.Numbering));
         SetVisible(CursorGroup, props.HasFlag(StyleProps.CursorKind));
