@@ -160,9 +160,9 @@ public partial class EditorView : UserControl
             {
                 // The floating entry is checked only while the bar floats. A side is checked only
                 // when the bar is docked there, so at most one entry shows as checked.
-                var isFloating = dock is null ? _settings.CaptureBarFloating
+                var isChecked = dock is null ? _settings.CaptureBarFloating
                     : !_settings.CaptureBarFloating && _settings.CaptureBarPosition == dock;
-                var item = new MenuItem { Header = name, IsCheckable = true, IsChecked = isFloating };
+                var item = new MenuItem { Header = name, IsCheckable = true, IsChecked = isChecked };
                 item.Click += (_, _) => SetCaptureBarPosition(dock);
                 capturePosition.Items.Add(item);
             }
