@@ -71,14 +71,14 @@ internal static class RenderHelpers
             // out, e.g. thickness 10 gives 6 and 9.6.
             double offset = Math.Max(2, (pen?.Thickness ?? 2) * 0.6);
             // Far layer first, so the denser near layer paints on top of it.
-            DrawShadowLayer(dc, geometry, FilledShadow: fill != null, pen, ShadowFar,  offset * 1.6);
-            DrawShadowLayer(dc, geometry, FilledShadow: fill != null, pen, ShadowNear, offset);
+            DrawShadowLayer(dc, geometry, filledShadow: fill != null, pen, ShadowFar,  offset * 1.6);
+            DrawShadowLayer(dc, geometry, filledShadow: fill != null, pen, ShadowNear, offset);
         }
         dc.DrawGeometry(fill, pen, geometry);
     }
 
     private static void DrawShadowLayer(DrawingContext dc, Geometry geometry,
-        bool FilledShadow, Pen? pen, Brush brush, double offset)
+        bool filledShadow, Pen? pen, Brush brush, double offset)
     {
         Pen? shadowPen = null;
         if (pen != null)
@@ -98,7 +98,7 @@ internal static class RenderHelpers
 
         dc.PushTransform(new TranslateTransform(offset, offset));
         // A shape with no fill casts only an outline shadow, not a filled blob.
-        dc.DrawGeometry(FilledShadow ? brush : null, shadowPen, geometry);
+        dc.DrawGeometry(filledShadow ? brush : null, shadowPen, geometry);
         dc.Pop();
     }
 
