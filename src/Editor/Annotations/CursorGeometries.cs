@@ -62,7 +62,7 @@ internal static class CursorGeometries
     private static Parts CreateHand()
     {
         // Corner radius of the thumb; the thumb is only 3.8 tall, so this rounds it almost fully.
-        const double joint = 1.9;
+        const double thumbRadius = 1.9;
         Geometry fingers = Union(
             Union(
                 Union(
@@ -74,7 +74,7 @@ internal static class CursorGeometries
             new RectangleGeometry(new Rect(5, 11.0, 14.2, 11.5), 4, 4));
         // Rotated 45 degrees about a point near its right end, so the thumb angles up-left from
         // the palm.
-        var thumb = new RectangleGeometry(new Rect(0.5, 11.5, 8.0, 3.8), joint, joint)
+        var thumb = new RectangleGeometry(new Rect(0.5, 11.5, 8.0, 3.8), thumbRadius, thumbRadius)
         {
             Transform = new RotateTransform(45, 4.5, 13.4)
         };
@@ -84,9 +84,9 @@ internal static class CursorGeometries
         body.Freeze();
         // Knuckle creases go into Details, not Rays, so they draw in black and stay out of For's
         // combined geometry.
-        Geometry rays = Geometry.Parse("M2,7.5 L2,12 M5.6,8.5 L5.6,12 M9,10 L9,12");
-        rays.Freeze();
-        return new Parts(body, rays, null);
+        Geometry creases = Geometry.Parse("M2,7.5 L2,12 M5.6,8.5 L5.6,12 M9,10 L9,12");
+        creases.Freeze();
+        return new Parts(body, creases, null);
     }
 
     private static Geometry Union(Geometry a, Geometry b) =>
