@@ -370,13 +370,13 @@ public sealed class TextAnnotation : Annotation
         // largest nearest the cloud.
         var direction = center - tip;
         direction.Normalize();
-        var keep = Math.Max(2d, bump * 0.35);
-        var keepAtSmall = Math.Max(2d, bump * 0.32);
-        var large = Math.Max(keepAtSmall, bump * 0.72);
-        var spacing = 2 * large + keep;
+        var gap = Math.Max(2d, bump * 0.35);
+        var small = Math.Max(2d, bump * 0.32);
+        var large = Math.Max(small, bump * 0.72);
+        var spacing = 2 * large + gap;
         // The usable run from the tip to the cloud, leaving a gap and one large bubble's room near
         // the lobes; never negative.
-        var tail = Math.Max(0, OutsideDistance(center, rx + bump, ry + bump, tip) - keep - large);
+        var tail = Math.Max(0, OutsideDistance(center, rx + bump, ry + bump, tip) - gap - large);
 
         // A positive CloudBubbles fixes the count; otherwise as many as fit at full spacing,
         // between 1 and 40.
@@ -384,21 +384,21 @@ public sealed class TextAnnotation : Annotation
         var step = bubbles > 1 ? tail / (bubbles - 1) : 0;
 
         // Where there is no room at full size, the chain shrinks in proportion.
-        var npChain = bubbles > 1 ? Math.Min(1d, step / spacing) : 1;
+        var scale = bubbles > 1 ? Math.Min(1d, step / spacing) : 1;
 
         for (var i = 0; i < bubbles; i++)
         {
             // A lone bubble takes the midpoint size between smallest and largest.
             var fraction = bubbles > 1 ? (double)i / (bubbles - 1) : 0.5;
-            var width = Math.Max(1d, (keepAtSmall + (large - keepAtSmall) * fraction) * npChain);
+            var radius = Math.Max(1d, (small + (large - small) * fraction) * scale);
             var point = tip + direction * (step * i);
 
             // Stop once a bubble would run into the lobes.
-            if (OutsideDistance(center, rx + bump, ry + bump, point) < width * 0.8)
+            if (OutsideDistance(center, rx + bump, ry + bump, point) < radius * 0.8)
             {
                 break;
             }
-            chain.Children.Add(new EllipseGeometry(point, width, width));
+            chain.Children.Add(new EllipseGeometry(point, radius, radius));
         }
 
         return chain;
