@@ -264,23 +264,20 @@ public sealed class AnnotationSurface : FrameworkElement
         tile.Children.Add(new GeometryDrawing(CheckerLight, null, new RectangleGeometry(new Rect(0, 0, 2, 2))));
         tile.Children.Add(new GeometryDrawing(CheckerDark, null, Geometry.Parse("M0,0 H1 V1 H0 Z M1,1 H2 V2 H1 Z")));
 
-        var brush = new DrawingBrush(tile)
+        return new DrawingBrush(tile)
         {
             TileMode = TileMode.Tile,
             Viewport = new Rect(0, 0, cell * 2, cell * 2),
             ViewportUnits = BrushMappingMode.Absolute,
             Stretch = Stretch.Fill,
         };
-
-        return brush;
     }
 
     private Pen CreateDashedPen(Brush brush, double offset = 0)
     {
         // Thickness and dash lengths are in pen widths, so the dashes also keep a fixed screen
         // size.
-        var pen = new Pen(brush, 1 / ViewScale) { DashStyle = new DashStyle([4, 4], offset) };
-        return pen;
+        return new Pen(brush, 1 / ViewScale) { DashStyle = new DashStyle([4, 4], offset) };
     }
 
     /// <summary>Returns frontmost handle at point in document space, or -1.</summary>
