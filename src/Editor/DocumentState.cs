@@ -109,7 +109,7 @@ public sealed class EditorDocument
 
         // Annotations move by the negated crop origin: a crop at (50, 20) moves a point at (60,
         // 30) to (10, 10).
-        var delta = new System.Windows.Vector(-area.X, -area.Y);
+        var delta = new Vector(-area.X, -area.Y);
         foreach (var item in Items) item.Move(delta);
     }
 
@@ -155,18 +155,18 @@ public sealed class EditorDocument
 
     /// <summary>Number/letter that <paramref name="step"/> prints next to its marker, counting
     /// the steps before it in progression order.</summary>
-    public string GetStepLabel(Annotations.StepAnnotation step)
+    public string GetStepLabel(StepAnnotation step)
     {
         // Only steps sharing this step's numbering style are counted, so each style numbers its
         // own sequence.
         int index = 0;
         foreach (var item in Items)
-            if (item is Annotations.StepAnnotation s && s.Style.StepNumbering == step.Style.StepNumbering)
+            if (item is StepAnnotation s && s.Style.StepNumbering == step.Style.StepNumbering)
             {
                 index++;
                 if (s == step) break;
             }
         // A step not found in Items, or no matching steps, still gets label 1.
-        return Annotations.StepAnnotation.FormatLabel(System.Math.Max(1, index), step.Style.StepNumbering);
+        return StepAnnotation.FormatLabel(System.Math.Max(1, index), step.Style.StepNumbering);
     }
 }
