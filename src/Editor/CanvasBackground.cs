@@ -9,7 +9,7 @@ namespace Caldevel.Editor;
 /// </summary>
 public sealed record CanvasBackground(BackgroundKind Kind, Color Color, Color Color2, GradientDirection Direction, double Angle, BitmapSource? Image)
 {
-    public static readonly CanvasBackground Default = new(BackgroundKind.None, Colors.White, Color.FromRgb(0, 120, 212), GradientDirection.Linear, 180, null);
+    public static readonly CanvasBackground Default = new(BackgroundKind.None, Colors.White, Palette.Accent, GradientDirection.Linear, 180, null);
     /// <summary>
     /// Image kind with no image counts as not visible, matching Render, which draws nothing in that
     /// case.
