@@ -71,19 +71,19 @@ static class OcrService
         // The height of a line of this text, as the middle of the lines' own heights -
         // so a full stop or an accent does not declare a paragraph break.
         var lineHeight = rows.Count == 0 ? 0 : rows.Select(r => r.Height).OrderBy(h => h).ElementAt(rows.Count / 2);
-        var text2 = new System.Text.StringBuilder();
+        var output = new System.Text.StringBuilder();
         for (var i = 0; i < rows.Count; i++)
         {
             if (i > 0)
             {
-                text2.AppendLine();
+                output.AppendLine();
                 // More space between two lines than most of a line height means the
                 // picture had a gap in it - a blank line, or the end of one region's text.
-                if (rows[i].Top - rows[i - 1].Bottom > lineHeight * 0.9) text2.AppendLine();
+                if (rows[i].Top - rows[i - 1].Bottom > lineHeight * 0.9) output.AppendLine();
             }
-            text2.Append(rows[i].Text);
+            output.Append(rows[i].Text);
         }
-        return text2.ToString();
+        return output.ToString();
     }
 
     /// <summary>One line as OCR found it: its words, and where they were.</summary>
