@@ -124,19 +124,18 @@ static class OcrService
     /// </summary>
     static BitmapSource Prepare(BitmapSource image)
     {
-        var source = image;
-        var pixels = (long)source.PixelWidth * source.PixelHeight;
+        var pixels = (long)image.PixelWidth * image.PixelHeight;
         // Under a quarter of the threshold (500,000 pixels) the image is tripled, under the full
         // threshold doubled, and from there it is left unchanged.
         double scale = pixels < UpscaleBelowPixels / 4 ? 3 : pixels < UpscaleBelowPixels ? 2 : 1;
         // Past the engine's maximum dimension the image is scaled down rather than
         // being refused - height is checked too, since the limit is on each axis.
-        scale = Math.Min(scale, Math.Min((double)OcrEngine.MaxImageDimension / source.PixelWidth,
-            (double)OcrEngine.MaxImageDimension / source.PixelHeight));
+        scale = Math.Min(scale, Math.Min((double)OcrEngine.MaxImageDimension / image.PixelWidth,
+            (double)OcrEngine.MaxImageDimension / image.PixelHeight));
         // Rounding can bring a very thin image to zero, which RenderTargetBitmap refuses, so each
         // side is kept at least 1.
-        var width = Math.Max(1, (int)Math.Round(source.PixelWidth * scale));
-        var height = Math.Max(1, (int)Math.Round(source.PixelHeight * scale));
+        var width = Math.Max(1, (int)Math.Round(image.PixelWidth * scale));
+        var height = Math.Max(1, (int)Math.Round(image.PixelHeight * scale));
 
         var visual = new DrawingVisual();
         using (var draw = visual.RenderOpen())
@@ -145,7 +144,7 @@ static class OcrService
             // White first, so transparent pixels reach the engine as white paper rather than
             // black.
             draw.DrawRectangle(Brushes.White, null, bounds);
-            draw.DrawImage(source, bounds);   // alpha, if any survived, goes here
+            draw.DrawImage(image, bounds);   // alpha, if any survived, goes here
         }
         // High quality scaling keeps the strokes of upscaled print from breaking apart.
         RenderOptions.SetBitmapScalingMode(visual, BitmapScalingMode.HighQuality);
