@@ -61,9 +61,7 @@ public partial class ColorPickerButton : UserControl
                 Content = chip,
                 ToolTip = color.A == 0 ? Caldevel.Resources.Strings.Background_None : $"#{color.R:X2}{color.G:X2}{color.B:X2}",
             };
-            // Each chip picks its own colour; the closure holds this per-swatch copy.
-            var captured = color;
-            button.Click += (_, _) => Pick(captured);
+            button.Click += (_, _) => Pick(color);
             SwatchGrid.Children.Add(button);
         }
     }
