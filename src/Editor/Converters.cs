@@ -11,10 +11,10 @@ public sealed class CornerPreviewConverter : IValueConverter
 {
     public object Convert(object value, Type targetType, object parameter, CultureInfo culture)
     {
-        double max = value is double d ? d : 0;
+        double radius = value is double d ? d : 0;
         // Only the top-left corner is rounded, at 70% of the value and at most 14; for example 10
         // gives 7 and 30 gives 14. Non-double input yields 0.
-        return new CornerRadius(Math.Min(14, max * 0.7), 0, 0, 0);
+        return new CornerRadius(Math.Min(14, radius * 0.7), 0, 0, 0);
     }
 
     public object ConvertBack(object value, Type targetType, object parameter, CultureInfo culture)
