@@ -25,7 +25,7 @@ public sealed class CornerPreviewConverter : IValueConverter
 public sealed class CursorIconConverter : IValueConverter
 {
     /// <summary>
-    /// Any value that is not a CursorKind falls back to the Pointer geometry.
+    /// Any value that is not a CursorKind falls back to the Arrow geometry.
     /// </summary>
     public object Convert(object value, Type targetType, object parameter, CultureInfo culture)
         => CursorGeometries.For(value is CursorKind k ? k : CursorKind.Arrow);
