@@ -6,7 +6,7 @@ namespace Caldevel.Editor;
 public sealed class ShapeIconConverter : IValueConverter
 {
     public object Convert(object value, Type targetType, object parameter, CultureInfo culture) =>
-        Annotations.ShapeGeometries.For(value is ShapeKind kind ? kind : 0);
+        Annotations.ShapeGeometries.For(value is ShapeKind kind ? kind : ShapeKind.Triangle);
 
     public object ConvertBack(object value, Type targetType, object parameter, CultureInfo culture) =>
         throw new NotSupportedException();
