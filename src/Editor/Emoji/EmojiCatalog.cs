@@ -177,7 +177,7 @@ public static class EmojiCatalog
 
     private static ImageSource CreatePlaceholder()
     {
-        var drawing = new GeometryDrawing(Brushes.LightGray, null, new RectangleGeometry(new Rect(0, 0, 64, 64)));
+        var drawing = new GeometryDrawing(Brushes.LightGray, null, new RectangleGeometry(new Rect(0, 0, CellSize, CellSize)));
         var image = new DrawingImage(drawing);
         image.Freeze();
         return image;
