@@ -111,9 +111,8 @@ public sealed class RulerControl : FrameworkElement
             if (hi > lo) dc.DrawRectangle(strip, null, Span(lo, hi - lo, 0, across));
         }
 
-        var dpi = VisualTreeHelper.GetDpi(this);
-        var sharp = dpi.PixelsPerDip;   // whole-pixel lines have to be whole pixels
-        var pen = new Pen(Foreground, 1 / sharp);
+        var pixelsPerDip = VisualTreeHelper.GetDpi(this).PixelsPerDip;   // whole-pixel lines have to be whole pixels
+        var pen = new Pen(Foreground, 1 / pixelsPerDip);
         pen.Freeze();
 
         // Labels at least 50 screen pixels apart.
@@ -134,7 +133,7 @@ public sealed class RulerControl : FrameworkElement
         {
             // Snapped to the centre of a device pixel so a one-pixel line stays one
             // pixel wide.
-            var pos = Snap(_origin + v * _scale, sharp);
+            var pos = Snap(_origin + v * _scale, pixelsPerDip);
             // Modulo with a tolerance, because repeatedly adding a fractional step builds up
             // rounding error.
             var major = Math.Abs(v % step) < 1e-6;
@@ -142,37 +141,37 @@ public sealed class RulerControl : FrameworkElement
             var tick = major ? across : mid ? across * 0.45 : across * 0.25;
             dc.DrawLine(pen, Point(pos, across - tick), Point(pos, across));
             if (major)
-                DrawLabel(dc, v.ToString(CultureInfo.CurrentCulture), pos, sharp);
+                DrawLabel(dc, v.ToString(CultureInfo.CurrentCulture), pos, pixelsPerDip);
         }
 
         // Where the guides are, so the value a snap has put a shape on can be read off.
         // Drawn over the tick marks.
-        var guidePen = new Pen(new SolidColorBrush(AnnotationSurface.GuideColor), 1 / sharp);
+        var guidePen = new Pen(new SolidColorBrush(AnnotationSurface.GuideColor), 1 / pixelsPerDip);
         guidePen.Freeze();
         foreach (var guide in _guides)
         {
-            var pos = Snap(_origin + guide * _scale, sharp);
+            var pos = Snap(_origin + guide * _scale, pixelsPerDip);
             dc.DrawLine(guidePen, Point(pos, 0), Point(pos, across));
         }
         if (_marker is { } marker)
         {
-            var accent = new Pen((Brush)FindResource("AccentBrush"), 1 / sharp);
+            var accent = new Pen((Brush)FindResource("AccentBrush"), 1 / pixelsPerDip);
             accent.Freeze();
-            var pos = Snap(_origin + marker * _scale, sharp);
+            var pos = Snap(_origin + marker * _scale, pixelsPerDip);
             dc.DrawLine(accent, Point(pos, 0), Point(pos, across));
         }
 
-        var side = new Pen(BorderBrush, 1 / sharp);
+        var side = new Pen(BorderBrush, 1 / pixelsPerDip);
         side.Freeze();
         // Half a device pixel in from the edge, so the border line lies fully inside the control.
-        var edge = across - 0.5 / sharp;   // centre of the last device pixel
+        var edge = across - 0.5 / pixelsPerDip;   // centre of the last device pixel
         dc.DrawLine(side, Point(0, edge), Point(along, edge));
     }
 
-    void DrawLabel(DrawingContext dc, string text, double pos, double dpi)
+    void DrawLabel(DrawingContext dc, string text, double pos, double pixelsPerDip)
     {
         var label = new FormattedText(text, CultureInfo.CurrentUICulture, FlowDirection.LeftToRight,
-            LabelFace, 9, Foreground, dpi);
+            LabelFace, 9, Foreground, pixelsPerDip);
         if (Horizontal)
         {
             dc.DrawText(label, new Point(pos + 3, 1));
@@ -188,7 +187,7 @@ public sealed class RulerControl : FrameworkElement
     /// Rounding in device pixels and then adding half keeps a one-device-pixel line from blurring
     /// over two pixels at any DPI.
     /// </summary>
-    static double Snap(double value, double dpi) => (Math.Round(value * dpi) + 0.5) / dpi;
+    static double Snap(double value, double pixelsPerDip) => (Math.Round(value * pixelsPerDip) + 0.5) / pixelsPerDip;
 
     Point Point(double along, double across) => Horizontal ? new Point(along, across) : new Point(across, along);
     Rect Span(double along, double alongLength, double across, double acrossLength) =>
