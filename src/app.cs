@@ -54,7 +54,7 @@ public partial class App : Application
     protected override void OnStartup(StartupEventArgs e)
     {
         // The system language covers the maintenance and secondary-instance paths that end before
-        // the settings load. Line 100 replaces it with the configured one.
+        // the settings load. UiLanguage.Apply(Settings.Language) replaces it with the configured one.
         UiLanguage.Apply(AppLanguage.System);
         base.OnStartup(e);
         DispatcherUnhandledException += OnUnhandledException;
