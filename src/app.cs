@@ -335,7 +335,7 @@ public partial class App : Application
         // are never in the list used for window picking and program names.
         _snipSnapshot = PhysicalWindow.Snapshot(true);
 
-        var publicWindows = pickWindow ? _snipSnapshot.Select(w => w.Bounds).ToList() : null;
+        var pickableWindows = pickWindow ? _snipSnapshot.Select(w => w.Bounds).ToList() : null;
 
         // ToList grabs every screen before the first RegionCaptureWindow is shown. That way no
         // capture window appears in a later screen's image. With a lazy sequence, screen two would
@@ -343,7 +343,7 @@ public partial class App : Application
         foreach (var (screen, image) in WinForms.Screen.AllScreens
                      .Select(s => (s, image: ScreenGrabber.Capture(s.Bounds))).ToList())
         {
-            var window = new RegionCaptureWindow(screen, image, publicWindows, Settings.ShowMagnifier);
+            var window = new RegionCaptureWindow(screen, image, pickableWindows, Settings.ShowMagnifier);
             window.Finished += OnRegionSnipFinished;
             _snipWindows.Add(window);
             window.Show();
