@@ -49,12 +49,11 @@ internal sealed class TrayIcon : IDisposable
         {
             ToolTipText = Caldevel.Resources.Strings.Tray_OpenTip
         }, "\uE8A7");
-        ToolStripMenuItem FromClipboard = WithGlyph(new ToolStripMenuItem(Caldevel.Resources.Strings.Tray_EditFromClipboard, null, (_, _) => OpenFromClipboardRequested?.Invoke()), "\uE77F");
+        _clipboardItem = WithGlyph(new ToolStripMenuItem(Caldevel.Resources.Strings.Tray_EditFromClipboard, null, (_, _) => OpenFromClipboardRequested?.Invoke()), "\uE77F");
 
         menu.Items.Add(openItem);
         menu.Items.Add(new ToolStripSeparator());
 
-        _clipboardItem = FromClipboard;
         menu.Items.Add(_clipboardItem);
         menu.Items.Add(WithGlyph(new ToolStripMenuItem(Resources.Strings.Tray_OpenImage, null, (_, _) => OpenFileRequested?.Invoke()), "\uE8E5"));
         menu.Items.Add(new ToolStripSeparator());
