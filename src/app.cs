@@ -25,7 +25,7 @@ public partial class App : Application
     private CountdownWindow? _snipCountdown;
     private readonly List<RegionCaptureWindow> _snipWindows = new();
 
-    public new static App Instance => (App)Current;
+    public static App Instance => (App)Current;
 
     public Settings.AppSettings Settings { get; private set; } = new();
 
