@@ -328,8 +328,7 @@ public partial class App : Application
         if (_snipWindows.Count > 0 || _snipCountdown is not null || Recorder.Stage == RecordingStage.Selecting)
             return;
 
-        var cursor = new NativeMethods.POINT();
-        NativeMethods.GetCursorPos(out cursor);
+        NativeMethods.GetCursorPos(out var cursor);
         var cursorPoint = new System.Drawing.Point(cursor.X, cursor.Y);
         // The window snapshot is taken before any capture window opens, so the overlays themselves
         // are never in the list used for window picking and program names.
@@ -366,8 +365,7 @@ public partial class App : Application
 
     private void OnRegionSnipKey(HotkeyGesture pressed)
     {
-        var cursor = new NativeMethods.POINT();
-        NativeMethods.GetCursorPos(out cursor);
+        NativeMethods.GetCursorPos(out var cursor);
         var cursorPoint = new System.Drawing.Point(cursor.X, cursor.Y);
 
         var window = _snipWindows.FirstOrDefault(w => w.ContainsCursor(cursorPoint)) ?? _snipWindows.FirstOrDefault();
