@@ -490,12 +490,12 @@ internal sealed class TrayIcon : IDisposable
     // application icon when it is missing.
     private static Icon LoadIcon()
     {
-        var stream = System.Windows.Application.GetResourceStream(new Uri("pack://application:,,,/TrayIcon.ico"));
+        var resource = System.Windows.Application.GetResourceStream(new Uri("pack://application:,,,/TrayIcon.ico"));
         // If the resource is missing, the stock system icon is used. Dispose still disposes it the
         // same way as a loaded icon.
-        if (stream == null) return System.Drawing.SystemIcons.Application;
-        using var s = stream.Stream;
-        return new Icon(s, SystemInformation.SmallIconSize);
+        if (resource == null) return System.Drawing.SystemIcons.Application;
+        using var stream = resource.Stream;
+        return new Icon(stream, SystemInformation.SmallIconSize);
     }
 
     public void Dispose()
