@@ -113,17 +113,17 @@ public static class UploaderImporter
         return path.TrimStart('.');
     }
 
-    private static string? GetString(JsonElement obj, string name)
+    private static string? GetString(JsonElement element, string name)
     {
-        return TryGetProperty(obj, name, out var value) && value.ValueKind == JsonValueKind.String
+        return TryGetProperty(element, name, out var value) && value.ValueKind == JsonValueKind.String
             ? value.GetString()
             : null;
     }
 
-    private static bool TryGetProperty(JsonElement obj, string name, out JsonElement value)
+    private static bool TryGetProperty(JsonElement element, string name, out JsonElement value)
     {
         // Keys of converted files don't always match the .sxcu casing.
-        foreach (var property in obj.EnumerateObject())
+        foreach (var property in element.EnumerateObject())
         {
             if (property.Name.Equals(name, StringComparison.OrdinalIgnoreCase))
             {
